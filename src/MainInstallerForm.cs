@@ -142,10 +142,12 @@ namespace JalnoRen
             btnDashboard.FlatAppearance.BorderColor = BrandCyan;
             btnDashboard.Click += (s, e) => OpenUrl($"{GetBaseUrl()}/dashboard.html#addin");
 
+            // The header is docked to the form before the button is added, so that the button's
+            // Top|Right anchor is taken against the header's real width.
+            Controls.Add(headerPanel);
             headerPanel.Controls.Add(lblBrand);
             headerPanel.Controls.Add(lblSub);
             headerPanel.Controls.Add(btnDashboard);
-            Controls.Add(headerPanel);
 
             // 2. Tab Control
             TabControl tabs = new TabControl
@@ -747,6 +749,10 @@ namespace JalnoRen
                 // here.
                 System.Diagnostics.ProcessStartInfo psi = new System.Diagnostics.ProcessStartInfo(url);
                 psi.UseShellExecute = true;
+                // Mono on Linux does not hand an address to the desktop's opener itself, so
+                // xdg-open is called by name there.
+                if (Environment.OSVersion.Platform == PlatformID.Unix)
+                    psi = new System.Diagnostics.ProcessStartInfo("xdg-open", "\"" + url + "\"");
                 System.Diagnostics.Process.Start(psi);
             }
             catch { }
