@@ -163,8 +163,9 @@ namespace JalnoRen.Tests
 
                 Upload(form);
                 viewer.PerformClick();
-                Assert.Equal(Field<string>(form, "_lastViewerUrl"), WaitHanded("xdg-open"));
-                Assert.StartsWith(_server.Url + "/", WaitHanded("xdg-open"));
+                string handed = WaitHanded("xdg-open");
+                Assert.Equal(Field<string>(form, "_lastViewerUrl"), handed);
+                Assert.StartsWith(_server.Url + "/", handed);
             });
         }
     }
