@@ -96,9 +96,14 @@ namespace JalnoRen
                 {
                     if (logoStream != null)
                     {
+                        // The image reads from its stream for as long as it lives, so it gets a
+                        // copy in memory that outlives this using block.
+                        MemoryStream logoCopy = new MemoryStream();
+                        logoStream.CopyTo(logoCopy);
+                        logoCopy.Position = 0;
                         PictureBox logoBox = new PictureBox
                         {
-                            Image = Image.FromStream(logoStream),
+                            Image = Image.FromStream(logoCopy),
                             SizeMode = PictureBoxSizeMode.Zoom,
                             BackColor = Color.White,
                             Location = new Point(18, 16),
