@@ -89,10 +89,9 @@ namespace JalnoRen
             int headerTextX = 22;
             try
             {
-                var assembly = Assembly.GetExecutingAssembly();
                 // A missing resource returns null, which leaves the header without a logo. Any
                 // other failure is swallowed by the empty catch with the same result.
-                using (Stream logoStream = assembly.GetManifestResourceStream("valtezo_logo.jpg"))
+                using (Stream logoStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("valtezo_logo.jpg"))
                 {
                     if (logoStream != null)
                     {
@@ -677,8 +676,7 @@ namespace JalnoRen
                     {
                         // The whole model is read into memory before sending. The 5-minute timeout
                         // set above covers both sending it and reading the reply.
-                        byte[] glbBytes = File.ReadAllBytes(glbPath);
-                        var glbContent = new ByteArrayContent(glbBytes);
+                        var glbContent = new ByteArrayContent(File.ReadAllBytes(glbPath));
                         glbContent.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("model/gltf-binary");
                         formData.Add(glbContent, "file", Path.GetFileName(glbPath));
 
